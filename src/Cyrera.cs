@@ -8,9 +8,7 @@ global using Cyrera.Models;
 global using Cyrera.Services;
 global using System;
 global using System.Collections.Generic;
-global using System.ComponentModel;
 global using System.Diagnostics;
-global using System.Drawing;
 global using System.Drawing.Imaging;
 global using System.IO;
 global using System.Linq;
@@ -37,7 +35,6 @@ global using System.Windows.Media.TextFormatting;
 global using System.Windows.Threading;
 global using System.Xml;
 global using QuestPDF.Fluent;
-global using QuestPDF.Helpers;
 global using ZXing;
 #endif
 

@@ -938,4 +938,24 @@ namespace Cyrera
             ReceiptTotalText.Text = "РАЗОМ: " + sale.TotalAmount.ToString("0.00") + " грн";
         }
     }
+
+    public class ReceiptListItem
+    {
+        public int SaleId { get; set; }
+        public string Date { get; set; } = "";
+        public string ReceiptNumber { get; set; } = "";
+        public string PaymentMethod { get; set; } = "";
+        public string TotalAmount { get; set; } = "";
+        public string FiscalStatus { get; set; } = "";
+        public string FiscalNumber { get; set; } = "";
+    }
+
+    public class ReceiptProductItem
+    {
+        public string ProductName { get; set; } = "";
+        public string Article { get; set; } = "";
+        public int Quantity { get; set; }
+        public string SellPrice { get; set; } = "";
+        public string Total { get; set; } = "";
+    }
 }
