@@ -180,21 +180,7 @@ namespace Cyrera
                 return;
             }
 
-            // Filtering runs in memory after AsEnumerable, so every product row is loaded on each
-            // keystroke; the culture-aware Contains cannot be translated to SQL. Names that start
-            // with the text come first, then the rest by name, and at most 100 rows are shown. For
-            // example, a search for "цем" puts "Цемент" ahead of "Клей цементний".
-            List<ProductSearchItem> items = db.Products
-                .AsEnumerable()
-                .Where(p =>
-                    (!string.IsNullOrEmpty(p.Name) && p.Name.Contains(search, StringComparison.CurrentCultureIgnoreCase)) ||
-                    (!string.IsNullOrEmpty(p.Article) && p.Article.Contains(search, StringComparison.CurrentCultureIgnoreCase)) ||
-                    (!string.IsNullOrEmpty(p.Barcode) && p.Barcode.Contains(search, StringComparison.CurrentCultureIgnoreCase))
-                )
-                .OrderBy(p => !string.IsNullOrEmpty(p.Name) && p.Name.StartsWith(search, StringComparison.CurrentCultureIgnoreCase) ? 0 : 1)
-                .ThenBy(p => p.Name)
-                .Take(100)
-                .ToList()
+            List<ProductSearchItem> items = FindProducts(db, search)
                 .Select(p => new ProductSearchItem
                 {
                     Id = p.Id,
@@ -209,12 +195,35 @@ namespace Cyrera
 
             SearchResultsList.ItemsSource = items;
         }
+
+        /// <summary>
+        /// Also serves the administrator's catalogue in MainWindow.
+        /// </summary>
+        internal static List<Product> FindProducts(AppDbContext db, string search)
+        {
+            // Filtering runs in memory after AsEnumerable, so every product row is loaded on each
+            // keystroke; the culture-aware Contains cannot be translated to SQL. Names that start
+            // with the text come first, then the rest by name, and at most 100 rows are shown. For
+            // example, a search for "цем" puts "Цемент" ahead of "Клей цементний".
+            return db.Products
+                .AsEnumerable()
+                .Where(p =>
+                    (!string.IsNullOrEmpty(p.Name) && p.Name.Contains(search, StringComparison.CurrentCultureIgnoreCase)) ||
+                    (!string.IsNullOrEmpty(p.Article) && p.Article.Contains(search, StringComparison.CurrentCultureIgnoreCase)) ||
+                    (!string.IsNullOrEmpty(p.Barcode) && p.Barcode.Contains(search, StringComparison.CurrentCultureIgnoreCase))
+                )
+                .OrderBy(p => !string.IsNullOrEmpty(p.Name) && p.Name.StartsWith(search, StringComparison.CurrentCultureIgnoreCase) ? 0 : 1)
+                .ThenBy(p => p.Name)
+                .Take(100)
+                .ToList();
+        }
+
         /// <summary>
         /// Returns an absolute path only when the file exists, and an empty string otherwise, so
         /// the list template has nothing missing to load. Relative paths resolve against the
         /// process working directory.
         /// </summary>
-        private static string GetFullImagePath(string imagePath)
+        internal static string GetFullImagePath(string imagePath)
         {
             if (string.IsNullOrWhiteSpace(imagePath))
             {

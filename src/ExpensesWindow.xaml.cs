@@ -269,7 +269,7 @@ namespace Cyrera
         /// Comma and dot are both accepted as the decimal separator, e.g. "5000,50" becomes
         /// 5000.50. NumberStyles.Any also allows thousands separators and currency symbols.
         /// </summary>
-        private bool TryReadDecimal(string text, out decimal value)
+        internal static bool TryReadDecimal(string text, out decimal value)
         {
             value = 0;
 
