@@ -1,12 +1,29 @@
 using System.Windows;
+using System.Windows.Threading;
+using Cyrera.Services;
 
 namespace Cyrera
 {
     public partial class App : Application
     {
+        /// <summary>
+        /// Sends the monitor's HEARTBEAT event once an hour while the program runs.
+        /// </summary>
+        private readonly DispatcherTimer heartbeatTimer = new DispatcherTimer
+        {
+            Interval = TimeSpan.FromHours(1)
+        };
+
         protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+
+            // The START event is sent without waiting for it, so a slow or missing network does
+            // not hold up the start.
+            _ = DeviceMonitorService.SendStartEventAsync();
+
+            heartbeatTimer.Tick += async (s, args) => await DeviceMonitorService.SendHeartbeatEventAsync();
+            heartbeatTimer.Start();
 
             SplashWindow splashWindow = new SplashWindow();
             splashWindow.Show();

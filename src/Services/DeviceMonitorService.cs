@@ -8,8 +8,9 @@ namespace Cyrera.Services
 {
     public static class DeviceMonitorService
     {
-        // Без /dev в кінці
-        private const string MonitorUrl = "https://script.google.com/macros/s/YOUR_SCRIPT_ID/exec";
+        // Без /dev в кінці. CYRERA_MONITOR_URL, коли задана, замінює цю адресу.
+        private static string MonitorUrl =>
+            Environment.GetEnvironmentVariable("CYRERA_MONITOR_URL") ?? "https://script.google.com/macros/s/YOUR_SCRIPT_ID/exec";
 
         // ТОЧНО такий самий, як у скрипті моніторингу
         private const string ApiToken = "YOUR_API_TOKEN";
@@ -106,8 +107,9 @@ namespace Cyrera.Services
                 client.Timeout =
                     TimeSpan.FromSeconds(3);
 
+                // CYRERA_IP_URL, коли задана, замінює цю адресу.
                 return (await client.GetStringAsync(
-                    "https://api.ipify.org"))
+                    Environment.GetEnvironmentVariable("CYRERA_IP_URL") ?? "https://api.ipify.org"))
                     .Trim();
             }
             catch

@@ -26,7 +26,9 @@ namespace Cyrera.Services
                 // Throws on null currency; the catch below turns that into a null result.
                 currency = currency.Trim().ToUpper();
 
-                string url = "https://api.privatbank.ua/p24api/pubinfo?json&exchange&coursid=5";
+                // CYRERA_PRIVATBANK_URL, when set, replaces the bank's address.
+                string url = (Environment.GetEnvironmentVariable("CYRERA_PRIVATBANK_URL") ?? "https://api.privatbank.ua") +
+                    "/p24api/pubinfo?json&exchange&coursid=5";
 
                 string json = await httpClient.GetStringAsync(url);
 

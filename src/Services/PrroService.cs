@@ -17,7 +17,12 @@ namespace Cyrera.Services
     /// </summary>
     public static class PrroService
     {
-        private const string CheckboxApiBaseUrl = "https://api.checkbox.ua";
+        /// <summary>
+        /// CYRERA_CHECKBOX_URL, when set, points every Checkbox call at another server, such as the
+        /// local replacement in stubs/ApiStub. It is read at each call.
+        /// </summary>
+        private static string CheckboxApiBaseUrl =>
+            Environment.GetEnvironmentVariable("CYRERA_CHECKBOX_URL") ?? "https://api.checkbox.ua";
 
         public static async Task<PrroResult> TestPrroConnectionAsync(StoreSettings? settings)
         {
@@ -633,7 +638,7 @@ namespace Cyrera.Services
                 );
 
                 var response = await client.PostAsync(
-                    "https://api.checkbox.ua/api/v1/shifts",
+                    CheckboxApiBaseUrl + "/api/v1/shifts",
                     content
                 );
 
@@ -697,9 +702,10 @@ namespace Cyrera.Services
         }
 
         /// <summary>
-        /// Unlike the other Checkbox operations, this one has no try/catch and does not check
-        /// PrroEnabled or PrroProvider. Sign-in errors, timeouts and a success body that is not
-        /// JSON all throw to the caller. The timeout here is 8 s, against 10 to 15 s elsewhere.
+        /// Unlike the other Checkbox operations, this one does not check PrroEnabled or
+        /// PrroProvider. Sign-in errors, timeouts and a success body that is not JSON come back as
+        /// a failed result, as in the other operations. The timeout here is 8 s, against 10 to 15 s
+        /// elsewhere.
         /// </summary>
         public static async Task<PrroResult> CloseCheckboxShiftAsync(StoreSettings? settings)
         {
@@ -733,75 +739,85 @@ namespace Cyrera.Services
                 return result;
             }
 
-            using var client = new HttpClient
+            try
             {
-                BaseAddress = new Uri(CheckboxApiBaseUrl),
-                Timeout = TimeSpan.FromSeconds(8)
-            };
+                using var client = new HttpClient
+                {
+                    BaseAddress = new Uri(CheckboxApiBaseUrl),
+                    Timeout = TimeSpan.FromSeconds(8)
+                };
 
-            var accessToken = await GetCheckboxAccessTokenAsync(
-                settings.PrroCashRegisterId,
-                settings.PrroCashierPassword,
-                settings.PrroApiToken);
+                var accessToken = await GetCheckboxAccessTokenAsync(
+                    settings.PrroCashRegisterId,
+                    settings.PrroCashierPassword,
+                    settings.PrroApiToken);
 
-            // Clear() removes nothing at this point, because the client was just created. The
-            // Authorization header is added as a raw string, and no X-Access-Key is sent.
-            client.DefaultRequestHeaders.Clear();
-            client.DefaultRequestHeaders.Add("Authorization", "Bearer " + accessToken);
-            client.DefaultRequestHeaders.Add("X-Client-Name", "Cyrera POS");
-            client.DefaultRequestHeaders.Add("X-Client-Version", "1.0.0");
-            client.DefaultRequestHeaders.Add(
-                "X-License-Key",
-                settings.PrroCashRegisterId);
+                // Clear() removes nothing at this point, because the client was just created. The
+                // Authorization header is added as a raw string, and no X-Access-Key is sent.
+                client.DefaultRequestHeaders.Clear();
+                client.DefaultRequestHeaders.Add("Authorization", "Bearer " + accessToken);
+                client.DefaultRequestHeaders.Add("X-Client-Name", "Cyrera POS");
+                client.DefaultRequestHeaders.Add("X-Client-Version", "1.0.0");
+                client.DefaultRequestHeaders.Add(
+                    "X-License-Key",
+                    settings.PrroCashRegisterId);
 
-            var response = await client.PostAsync(
-                "/api/v1/shifts/close",
-                new StringContent(
-                    "",
-                    Encoding.UTF8,
-                    "application/json"));
+                var response = await client.PostAsync(
+                    "/api/v1/shifts/close",
+                    new StringContent(
+                        "",
+                        Encoding.UTF8,
+                        "application/json"));
 
-            var responseText = await response.Content.ReadAsStringAsync();
+                var responseText = await response.Content.ReadAsStringAsync();
 
-            if (!response.IsSuccessStatusCode)
-            {
-                result.Success = false;
-                result.Status = "Error";
-                result.Error =
-                    "Checkbox API помилка: " +
-                    (int)response.StatusCode +
-                    "\n" +
-                    GetCheckboxErrorMessage(responseText);
+                if (!response.IsSuccessStatusCode)
+                {
+                    result.Success = false;
+                    result.Status = "Error";
+                    result.Error =
+                        "Checkbox API помилка: " +
+                        (int)response.StatusCode +
+                        "\n" +
+                        GetCheckboxErrorMessage(responseText);
+
+                    return result;
+                }
+
+                using (var document = JsonDocument.Parse(responseText))
+                {
+                    var root = document.RootElement;
+
+                    if (root.TryGetProperty("id", out var idProperty))
+                    {
+                        result.ReceiptId = idProperty.GetString() ?? "";
+                    }
+
+                    if (root.TryGetProperty("status", out var statusProperty))
+                    {
+                        result.Status = statusProperty.GetString() ?? "CLOSING";
+                    }
+                    else
+                    {
+                        // "CLOSING" is used when the response has no status, so the value can differ
+                        // from what Checkbox would report once the shift is closed.
+                        result.Status = "CLOSING";
+                    }
+                }
+
+                result.Success = true;
+                result.FiscalizedAt = DateTime.Now;
+                result.Error = "ПРРО-зміну Checkbox закрито.";
 
                 return result;
             }
-
-            using (var document = JsonDocument.Parse(responseText))
+            catch (Exception ex)
             {
-                var root = document.RootElement;
-
-                if (root.TryGetProperty("id", out var idProperty))
-                {
-                    result.ReceiptId = idProperty.GetString() ?? "";
-                }
-
-                if (root.TryGetProperty("status", out var statusProperty))
-                {
-                    result.Status = statusProperty.GetString() ?? "CLOSING";
-                }
-                else
-                {
-                    // "CLOSING" is used when the response has no status, so the value can differ
-                    // from what Checkbox would report once the shift is closed.
-                    result.Status = "CLOSING";
-                }
+                result.Success = false;
+                result.Status = "Error";
+                result.Error = ex.Message;
+                return result;
             }
-
-            result.Success = true;
-            result.FiscalizedAt = DateTime.Now;
-            result.Error = "ПРРО-зміну Checkbox закрито.";
-
-            return result;
         }
 
         /// <summary>
@@ -1049,7 +1065,7 @@ namespace Cyrera.Services
                 );
 
                 var response = await client.PostAsync(
-                    "https://api.checkbox.ua/api/v1/receipts/sell",
+                    CheckboxApiBaseUrl + "/api/v1/receipts/sell",
                     content
                 );
 
@@ -1278,7 +1294,7 @@ namespace Cyrera.Services
                 );
 
                 var response = await client.PostAsync(
-                    "https://api.checkbox.ua/api/v1/receipts/sell",
+                    CheckboxApiBaseUrl + "/api/v1/receipts/sell",
                     content
                 );
 
@@ -1396,7 +1412,7 @@ namespace Cyrera.Services
                 }
 
                 var response = await client.GetAsync(
-                    "https://api.checkbox.ua/api/v1/receipts/" + Uri.EscapeDataString(receiptId)
+                    CheckboxApiBaseUrl + "/api/v1/receipts/" + Uri.EscapeDataString(receiptId)
                 );
 
                 var responseText = await response.Content.ReadAsStringAsync();
@@ -1537,7 +1553,7 @@ namespace Cyrera.Services
             );
 
             var response = await client.PostAsync(
-                "https://api.checkbox.ua/api/v1/cashier/signinPinCode",
+                CheckboxApiBaseUrl + "/api/v1/cashier/signinPinCode",
                 content
             );
 
@@ -1548,8 +1564,7 @@ namespace Cyrera.Services
                 var errorMessage = GetCheckboxErrorMessage(responseText);
 
                 // Callers rely on the catch blocks around this call to turn the exception into a
-                // PrroResult. CloseCheckboxShiftAsync has no such catch, so the exception reaches
-                // its caller.
+                // PrroResult.
                 throw new System.Exception(
                     "Checkbox API помилка: " + (int)response.StatusCode + "\n" + errorMessage
                 );
