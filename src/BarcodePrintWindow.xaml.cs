@@ -307,6 +307,14 @@ namespace Cyrera
 
             PrintDialog dialog = new PrintDialog();
 
+            // The label printer saved in the printer settings comes preselected.
+            PrintQueue labelPrinter = CashierWindow.GetSavedPrinterFromSettings("label_printer.txt");
+
+            if (labelPrinter != null)
+            {
+                dialog.PrintQueue = labelPrinter;
+            }
+
             if (dialog.ShowDialog() == true)
             {
                 IDocumentPaginatorSource src = doc;

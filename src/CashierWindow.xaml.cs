@@ -134,6 +134,13 @@ namespace Cyrera
 
             string barcode = SearchBox.Text.Trim();
 
+            // An empty box adds nothing: products without a barcode would match it.
+            if (barcode == "")
+            {
+                e.Handled = true;
+                return;
+            }
+
             // An exact barcode match takes priority over the list, so a scanner press of Enter
             // adds that product at once. A partial match in the list is used only when no barcode
             // equals the text.
@@ -2290,10 +2297,7 @@ namespace Cyrera
             });
 
             receipt.Blocks.Add(new Paragraph(new Run(
-                "Зразкова область\n" +
-                "Зразковий район\n" +
-                "с. Приклад\n" +
-                "вул. Центральна, 1\n" +
+                settings.Address + "\n" +
                 settings.Phone + "\n" +
                 settings.Email))
             {
@@ -2462,9 +2466,9 @@ namespace Cyrera
         /// <summary>
         /// Looks up a printer by the name saved in Settings/&lt;fileName&gt;, relative to the
         /// working directory. It accepts a match on either the short or the full queue name. Any
-        /// failure returns null.
+        /// failure returns null. The label windows find the label printer here too.
         /// </summary>
-        private PrintQueue GetSavedPrinterFromSettings(string fileName)
+        internal static PrintQueue GetSavedPrinterFromSettings(string fileName)
         {
             try
             {
@@ -2652,10 +2656,22 @@ namespace Cyrera
                 return;
             }
 
+            int importedRows;
+
+            // A wrong file (no products.json, an unreadable list, not a zip) is reported, not fatal.
+            try
+            {
+                importedRows = ImportExportService.ImportProducts(dialog.FileName);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Не вдалося імпортувати товари.\n\n" + ex.Message);
+                return;
+            }
+
             // The import writes to the database outside this context. A new context is created so
             // that products and the shift are read again, not taken from the old context's tracked
             // copies.
-            int importedRows = ImportExportService.ImportProducts(dialog.FileName);
 
             db = new AppDbContext();
 

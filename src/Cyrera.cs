@@ -224,6 +224,14 @@ namespace Cyrera
 
             PrintDialog printDialog = new PrintDialog();
 
+            // The label printer saved in the printer settings comes preselected.
+            PrintQueue labelPrinter = CashierWindow.GetSavedPrinterFromSettings("label_printer.txt");
+
+            if (labelPrinter != null)
+            {
+                printDialog.PrintQueue = labelPrinter;
+            }
+
             if (printDialog.ShowDialog() == true)
             {
                 IDocumentPaginatorSource paginatorSource = doc;

@@ -1492,9 +1492,12 @@ namespace Cyrera
             return text.ToLowerInvariant().Contains(value.ToLowerInvariant());
         }
 
+        /// <summary>
+        /// "Безготівка" also contains "готів", so cashless methods are left out.
+        /// </summary>
         private static bool IsCashPayment(string paymentMethod)
         {
-            return HasText(paymentMethod, "готів");
+            return HasText(paymentMethod, "готів") && !HasText(paymentMethod, "безгот");
         }
 
         /// <summary>

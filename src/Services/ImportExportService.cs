@@ -116,11 +116,16 @@ namespace Cyrera.Services
             {
                 foreach (var item in importedProducts)
                 {
-                    // Matches on barcode OR article; an item whose barcode matches one product and
-                    // whose article matches another updates whichever comes first.
+                    // Matches on barcode OR article, each only when the item has one, so products
+                    // without a barcode or article do not overwrite one another. An item whose
+                    // barcode matches one product and whose article matches another updates
+                    // whichever comes first.
+                    bool hasBarcode = !string.IsNullOrWhiteSpace(item.Barcode);
+                    bool hasArticle = !string.IsNullOrWhiteSpace(item.Article);
+
                     Product existing = db.Products.FirstOrDefault(p =>
-                        p.Barcode == item.Barcode ||
-                        p.Article == item.Article
+                        (hasBarcode && p.Barcode == item.Barcode) ||
+                        (hasArticle && p.Article == item.Article)
                     );
 
                     string newImagePath = "";
