@@ -400,8 +400,6 @@ namespace Cyrera
 
             try
             {
-                // Pooled connections keep cyrera.db open, and an open file cannot be replaced.
-                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
                 BackupService.RestoreBackup(dialog.FileName);
 
                 // The catalogue reads the restored file through a new context.

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using Microsoft.Data.Sqlite;
 
 namespace Cyrera.Services
 {
@@ -23,6 +24,10 @@ namespace Cyrera.Services
             Directory.CreateDirectory(tempFolder);
 
             string dbFile = "cyrera.db";
+
+            // Pooled connections keep the latest changes in cyrera.db-wal; closing them writes
+            // those changes into cyrera.db before it is copied.
+            SqliteConnection.ClearAllPools();
 
             if (File.Exists(dbFile))
                 File.Copy(dbFile, Path.Combine(tempFolder, "cyrera.db"), true);
@@ -63,6 +68,10 @@ namespace Cyrera.Services
             ZipFile.ExtractToDirectory(zipFilePath, tempFolder);
 
             string restoredDb = Path.Combine(tempFolder, "cyrera.db");
+
+            // An open pooled connection would keep cyrera.db locked and its old changes in
+            // cyrera.db-wal, so they are closed before the file is replaced.
+            SqliteConnection.ClearAllPools();
 
             if (File.Exists(restoredDb))
                 File.Copy(restoredDb, "cyrera.db", true);

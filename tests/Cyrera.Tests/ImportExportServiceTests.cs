@@ -57,5 +57,45 @@ namespace Cyrera.Tests
             using var check = new AppDbContext();
             Assert.Equal("Кран", Assert.Single(check.Products).Name);
         }
+    
+
+        [Fact]
+        public void ExportedProductsImportIntoAnEmptyDatabase()
+        {
+            Directory.CreateDirectory("Images");
+            File.WriteAllText(Path.Combine("Images", "kran.png"), "picture");
+
+            using (var db = new AppDbContext())
+            {
+                db.Products.Add(new Product { Name = "Кран", Article = "KR-1", Barcode = "4820000000011", ImagePath = Path.Combine("Images", "kran.png"), BuyPrice = 80, SellPrice = 120, Quantity = 5, MinQuantity = 2 });
+                db.Products.Add(new Product { Name = "Фарба", Article = "FR-2", Barcode = "4820000000028", BuyPrice = 200, SellPrice = 260.50m, Quantity = 3, Unit = "л" });
+                db.SaveChanges();
+            }
+
+            string zip = Path.Combine(Folder, "export.zip");
+            ImportExportService.ExportProducts(zip);
+
+            WorkIn(Path.Combine(Folder, "other-shop"));
+            Assert.Equal(2, ImportExportService.ImportProducts(zip));
+
+            using var imported = new AppDbContext();
+            var products = imported.Products.OrderBy(x => x.Name).ToList();
+
+            Assert.Equal(
+                new[]
+                {
+                    new { Name = "Кран", Article = "KR-1", Barcode = "4820000000011", BuyPrice = 80m, SellPrice = 120m, Quantity = 5, MinQuantity = 2, Unit = "шт" },
+                    new { Name = "Фарба", Article = "FR-2", Barcode = "4820000000028", BuyPrice = 200m, SellPrice = 260.50m, Quantity = 3, MinQuantity = 0, Unit = "л" }
+                },
+                products.Select(x => new { x.Name, x.Article, x.Barcode, x.BuyPrice, x.SellPrice, x.Quantity, x.MinQuantity, x.Unit }));
+            Assert.Equal(Path.Combine("Images", "kran.png"), products[0].ImagePath);
+            Assert.Equal("picture", File.ReadAllText(products[0].ImagePath));
+            Assert.Equal("", products[1].ImagePath);
+
+            var priceChanges = imported.PriceChanges.OrderBy(x => x.ProductId).ToList();
+            Assert.Equal(products.Select(x => x.Id), priceChanges.Select(x => x.ProductId));
+            Assert.All(priceChanges, x => Assert.Equal(0, x.OldPrice));
+            Assert.Equal(new[] { 120m, 260.50m }, priceChanges.Select(x => x.NewPrice));
+        }
     }
 }

@@ -26,15 +26,32 @@ namespace Cyrera.Tests
 
         protected TestFolder()
         {
-            Directory.CreateDirectory(Folder);
-            Directory.SetCurrentDirectory(Folder);
+            WorkIn(Folder);
+        }
+
+        /// <summary>
+        /// Where LicenseManager and BackupService keep the licence.
+        /// </summary>
+        protected static string LicenseFolder => Path.Combine(ConfigHome, "Cyrera");
+
+        /// <summary>
+        /// Moves the process to another working folder. The pooled connections are closed first,
+        /// since "Data Source=cyrera.db" would hand back one opened on the old folder's file.
+        /// </summary>
+        protected static void WorkIn(string folder)
+        {
+            SqliteConnection.ClearAllPools();
+            Directory.CreateDirectory(folder);
+            Directory.SetCurrentDirectory(folder);
         }
 
         public virtual void Dispose()
         {
-            Directory.SetCurrentDirectory(previousFolder);
-            SqliteConnection.ClearAllPools();
+            WorkIn(previousFolder);
             Directory.Delete(Folder, true);
+
+            if (Directory.Exists(LicenseFolder))
+                Directory.Delete(LicenseFolder, true);
         }
     }
 }
