@@ -183,21 +183,21 @@ namespace Cyrera
                 return;
             }
 
-            Product? product = selectedProduct;
+            bool isNew = selectedProduct == null;
+            Product product = selectedProduct ?? new Product();
 
-            if (product == null)
+            if (isNew)
             {
+                // The demo version keeps its product limit.
                 if (!LicenseManager.CanAddProduct(db.Products.Count(), out string message))
                 {
                     MessageBox.Show(message);
                     return;
                 }
 
-                product = new Product();
                 db.Products.Add(product);
             }
 
-            bool isNew = selectedProduct == null;
             decimal oldPrice = isNew ? 0 : product.SellPrice;
 
             product.Name = name;
@@ -281,55 +281,50 @@ namespace Cyrera
             StatusText.Text = "Товар видалено";
         }
 
+        /// <summary>
+        /// Opens one of the administrator's windows over this one until it is closed.
+        /// </summary>
+        private void ShowOwned(Window window)
+        {
+            window.Owner = this;
+            window.ShowDialog();
+        }
+
         private void OpenReports_Click(object sender, RoutedEventArgs e)
         {
-            ReportsWindow reportsWindow = new ReportsWindow();
-            reportsWindow.Owner = this;
-            reportsWindow.ShowDialog();
+            ShowOwned(new ReportsWindow());
         }
 
         private void OpenDebts_Click(object sender, RoutedEventArgs e)
         {
             // Opened without a shift, so payments are recorded on the debt without a cash
             // operation.
-            DebtsWindow debtsWindow = new DebtsWindow();
-            debtsWindow.Owner = this;
-            debtsWindow.ShowDialog();
+            ShowOwned(new DebtsWindow());
         }
 
         private void OpenExpenses_Click(object sender, RoutedEventArgs e)
         {
-            ExpensesWindow expensesWindow = new ExpensesWindow();
-            expensesWindow.Owner = this;
-            expensesWindow.ShowDialog();
+            ShowOwned(new ExpensesWindow());
         }
 
         private void OpenSuppliers_Click(object sender, RoutedEventArgs e)
         {
-            SuppliersWindow suppliersWindow = new SuppliersWindow();
-            suppliersWindow.Owner = this;
-            suppliersWindow.ShowDialog();
+            ShowOwned(new SuppliersWindow());
         }
 
         private void OpenStoreSettings_Click(object sender, RoutedEventArgs e)
         {
-            StoreSettingsWindow settingsWindow = new StoreSettingsWindow();
-            settingsWindow.Owner = this;
-            settingsWindow.ShowDialog();
+            ShowOwned(new StoreSettingsWindow());
         }
 
         private void OpenPrroSettings_Click(object sender, RoutedEventArgs e)
         {
-            PrroSettingsWindow prroWindow = new PrroSettingsWindow();
-            prroWindow.Owner = this;
-            prroWindow.ShowDialog();
+            ShowOwned(new PrroSettingsWindow());
         }
 
         private void OpenLicense_Click(object sender, RoutedEventArgs e)
         {
-            LicenseWindow licenseWindow = new LicenseWindow();
-            licenseWindow.Owner = this;
-            licenseWindow.ShowDialog();
+            ShowOwned(new LicenseWindow());
         }
 
         private void ExportProducts_Click(object sender, RoutedEventArgs e)
