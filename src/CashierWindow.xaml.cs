@@ -2672,7 +2672,6 @@ namespace Cyrera
             // The import writes to the database outside this context. A new context is created so
             // that products and the shift are read again, not taken from the old context's tracked
             // copies.
-
             db = new AppDbContext();
 
             LoadCurrentShift();
