@@ -257,10 +257,16 @@ namespace Cyrera
 
         /// <summary>
         /// Resetting ItemsSource to null forces the grid to re-read the plain List, which sends no
-        /// change notifications.
+        /// change notifications. WPF refuses that while a row edit is open, so an open edit is
+        /// committed first, keeping the typed quantity; one that cannot be committed is cancelled.
         /// </summary>
         private void RefreshPrintGrid()
         {
+            if (!PrintGrid.CommitEdit(DataGridEditingUnit.Row, true))
+            {
+                PrintGrid.CancelEdit(DataGridEditingUnit.Row);
+            }
+
             PrintGrid.ItemsSource = null;
             PrintGrid.ItemsSource = printItems;
         }

@@ -581,10 +581,17 @@ namespace Cyrera
         /// <summary>
         /// Every line is recalculated on each refresh, so buy prices and totals follow the
         /// database. Setting ItemsSource to null first forces the grid to rebind, because a List
-        /// raises no change notifications.
+        /// raises no change notifications. WPF refuses that rebind while a row edit is open, so an
+        /// open edit is committed first, keeping the typed quantity; one that cannot be committed
+        /// (text that is not a number) is cancelled.
         /// </summary>
         private void RefreshCart()
         {
+            if (!CartGrid.CommitEdit(DataGridEditingUnit.Row, true))
+            {
+                CartGrid.CancelEdit(DataGridEditingUnit.Row);
+            }
+
             foreach (CartItem item in cart)
             {
                 RecalculateCartItem(item);
