@@ -6,6 +6,7 @@
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using PdfSharpCore.Drawing;
 using Mig = MigraDocCore.DocumentObjectModel;
 using MigTables = MigraDocCore.DocumentObjectModel.Tables;
 
@@ -134,14 +135,21 @@ namespace QuestPDF.Fluent
         }
 
         /// <summary>
-        /// A font with Cyrillic glyphs that the machine has: Arial on Windows, DejaVu Sans elsewhere.
+        /// A font with Cyrillic glyphs that the machine has: Arial on Windows, Liberation Sans
+        /// elsewhere (Arial's letter widths). Not DejaVu Sans: PdfSharpCore's font subset follows a
+        /// composite glyph one level only, and DejaVu Sans builds ї, Ї, ё and Ё from glyphs that are
+        /// themselves composite, so those letters came out blank.
         /// </summary>
+        internal static readonly string FontName = OperatingSystem.IsWindows() ? "Arial" : "Liberation Sans";
+
+        internal const float FontSize = 12;
+
         internal static Mig.Document CreateDocument()
         {
             var document = new Mig.Document();
             Mig.Style normal = document.Styles["Normal"];
-            normal.Font.Name = OperatingSystem.IsWindows() ? "Arial" : "DejaVu Sans";
-            normal.Font.Size = 12;
+            normal.Font.Name = FontName;
+            normal.Font.Size = FontSize;
             return document;
         }
     }
@@ -333,7 +341,7 @@ namespace QuestPDF.Fluent
 
             if (text != null)
             {
-                Mig.Paragraph paragraph = text.Render(elements);
+                Mig.Paragraph paragraph = text.Render(elements, areaWidth - left - right);
                 paragraph.Format.LeftIndent = Mig.Unit.FromPoint(left);
                 paragraph.Format.RightIndent = Mig.Unit.FromPoint(right);
 
@@ -492,14 +500,14 @@ namespace QuestPDF.Fluent
 
         public void TotalPages() => parts.Add(PageField.Total);
 
-        internal Mig.Paragraph Render(Mig.DocumentElements elements)
+        internal Mig.Paragraph Render(Mig.DocumentElements elements, float width)
         {
             Mig.Paragraph paragraph = elements.AddParagraph();
 
             foreach (object part in parts)
             {
                 if (part is TextSpanDescriptor span)
-                    span.Render(paragraph);
+                    span.Render(paragraph, width);
                 else if ((PageField)part == PageField.Current)
                     paragraph.AddPageField();
                 else
@@ -518,6 +526,9 @@ namespace QuestPDF.Fluent
 
     public class TextSpanDescriptor
     {
+        private static readonly XGraphics Measurer =
+            XGraphics.CreateMeasureContext(new XSize(1000, 1000), XGraphicsUnit.Point, XPageDirection.Downwards);
+
         private readonly string text;
         private float? fontSize;
         private bool bold;
@@ -553,9 +564,13 @@ namespace QuestPDF.Fluent
             return this;
         }
 
-        internal void Render(Mig.Paragraph paragraph)
+        /// <summary>
+        /// MigraDoc draws a word wider than the width left for text on past the cell edge; QuestPDF
+        /// breaks it there. So such a word is cut into pieces that fit, with line breaks between.
+        /// </summary>
+        internal void Render(Mig.Paragraph paragraph, float width)
         {
-            Mig.FormattedText formatted = paragraph.AddFormattedText(text);
+            Mig.FormattedText formatted = paragraph.AddFormattedText();
 
             if (fontSize != null)
                 formatted.Font.Size = fontSize.Value;
@@ -565,6 +580,39 @@ namespace QuestPDF.Fluent
 
             if (color != "")
                 formatted.Font.Color = Container.ParseColor(color);
+
+            var font = new XFont(Document.FontName, fontSize ?? Document.FontSize,
+                (bold ? XFontStyle.Bold : XFontStyle.Regular) | (italic ? XFontStyle.Italic : XFontStyle.Regular));
+            var lines = new List<string> { "" };
+            string[] words = text.Split(' ');
+
+            for (int i = 0; i < words.Length; i++)
+            {
+                string piece = "";
+                lines[^1] += i > 0 ? " " : "";
+
+                foreach (char letter in words[i])
+                {
+                    if (piece != "" && Measurer.MeasureString(piece + letter, font).Width > width)
+                    {
+                        lines[^1] += piece;
+                        lines.Add("");
+                        piece = "";
+                    }
+
+                    piece += letter;
+                }
+
+                lines[^1] += piece;
+            }
+
+            for (int i = 0; i < lines.Count; i++)
+            {
+                if (i > 0)
+                    formatted.AddLineBreak();
+
+                formatted.AddText(lines[i]);
+            }
         }
     }
 }
