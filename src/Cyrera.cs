@@ -85,7 +85,7 @@ namespace Cyrera
         {
             PasswordManager.LoadPasswords();
 
-            if (OwnerPasswordBox.Password == PasswordManager.MasterPassword)
+            if (PasswordManager.Verify(OwnerPasswordBox.Password, PasswordManager.MasterPassword))
             {
                 DialogResult = true;
                 Close();

@@ -105,7 +105,7 @@ namespace Cyrera
 
             if (selectedMode == "admin")
             {
-                if (inputPassword == Services.PasswordManager.AdminPassword)
+                if (Services.PasswordManager.Verify(inputPassword, Services.PasswordManager.AdminPassword))
                 {
                     MainWindow mainWindow = new MainWindow();
                     mainWindow.Show();
@@ -125,7 +125,7 @@ namespace Cyrera
             // values.
             if (selectedMode == "cashier")
             {
-                if (inputPassword == Services.PasswordManager.CashierPassword)
+                if (Services.PasswordManager.Verify(inputPassword, Services.PasswordManager.CashierPassword))
                 {
                     CashierWindow cashierWindow = new CashierWindow();
                     cashierWindow.Show();

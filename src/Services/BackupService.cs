@@ -23,35 +23,40 @@ namespace Cyrera.Services
 
             Directory.CreateDirectory(tempFolder);
 
-            string dbFile = "cyrera.db";
+            try
+            {
+                string dbFile = "cyrera.db";
 
-            // Pooled connections keep the latest changes in cyrera.db-wal; closing them writes
-            // those changes into cyrera.db before it is copied.
-            SqliteConnection.ClearAllPools();
+                // Pooled connections keep the latest changes in cyrera.db-wal; closing them writes
+                // those changes into cyrera.db before it is copied.
+                SqliteConnection.ClearAllPools();
 
-            if (File.Exists(dbFile))
-                File.Copy(dbFile, Path.Combine(tempFolder, "cyrera.db"), true);
+                if (File.Exists(dbFile))
+                    File.Copy(dbFile, Path.Combine(tempFolder, "cyrera.db"), true);
 
-            if (Directory.Exists("Images"))
-                CopyDirectory("Images", Path.Combine(tempFolder, "Images"));
+                if (Directory.Exists("Images"))
+                    CopyDirectory("Images", Path.Combine(tempFolder, "Images"));
 
-            string licenseFolder = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "Cyrera"
-            );
+                string licenseFolder = Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                    "Cyrera"
+                );
 
-            if (Directory.Exists(licenseFolder))
-                CopyDirectory(licenseFolder, Path.Combine(tempFolder, "License"));
+                if (Directory.Exists(licenseFolder))
+                    CopyDirectory(licenseFolder, Path.Combine(tempFolder, "License"));
 
-            // ZipFile.CreateFromDirectory throws if the target already exists, so an old archive
-            // is removed first.
-            if (File.Exists(zipFilePath))
-                File.Delete(zipFilePath);
+                // ZipFile.CreateFromDirectory throws if the target already exists, so an old archive
+                // is removed first.
+                if (File.Exists(zipFilePath))
+                    File.Delete(zipFilePath);
 
-            ZipFile.CreateFromDirectory(tempFolder, zipFilePath);
-
-            // If any step above throws, this line is skipped and the temp folder stays behind.
-            Directory.Delete(tempFolder, true);
+                ZipFile.CreateFromDirectory(tempFolder, zipFilePath);
+            }
+            finally
+            {
+                // The temp folder goes whether or not a step above threw.
+                Directory.Delete(tempFolder, true);
+            }
         }
 
         public static void RestoreBackup(string zipFilePath)
@@ -63,49 +68,54 @@ namespace Cyrera.Services
 
             Directory.CreateDirectory(tempFolder);
 
-            // Extraction goes to a temp folder first so that a missing entry leaves the matching
-            // live data untouched.
-            ZipFile.ExtractToDirectory(zipFilePath, tempFolder);
-
-            string restoredDb = Path.Combine(tempFolder, "cyrera.db");
-
-            // An open pooled connection would keep cyrera.db locked and its old changes in
-            // cyrera.db-wal, so they are closed before the file is replaced.
-            SqliteConnection.ClearAllPools();
-
-            if (File.Exists(restoredDb))
-                File.Copy(restoredDb, "cyrera.db", true);
-
-            string restoredImages = Path.Combine(tempFolder, "Images");
-
-            if (Directory.Exists(restoredImages))
+            try
             {
-                // Existing images are deleted rather than merged, so files absent from the backup
-                // do not survive the restore.
-                if (Directory.Exists("Images"))
-                    Directory.Delete("Images", true);
+                // Extraction goes to a temp folder first so that a missing entry leaves the matching
+                // live data untouched.
+                ZipFile.ExtractToDirectory(zipFilePath, tempFolder);
 
-                CopyDirectory(restoredImages, "Images");
+                string restoredDb = Path.Combine(tempFolder, "cyrera.db");
+
+                // An open pooled connection would keep cyrera.db locked and its old changes in
+                // cyrera.db-wal, so they are closed before the file is replaced.
+                SqliteConnection.ClearAllPools();
+
+                if (File.Exists(restoredDb))
+                    File.Copy(restoredDb, "cyrera.db", true);
+
+                string restoredImages = Path.Combine(tempFolder, "Images");
+
+                if (Directory.Exists(restoredImages))
+                {
+                    // Existing images are deleted rather than merged, so files absent from the backup
+                    // do not survive the restore.
+                    if (Directory.Exists("Images"))
+                        Directory.Delete("Images", true);
+
+                    CopyDirectory(restoredImages, "Images");
+                }
+
+                string restoredLicense = Path.Combine(tempFolder, "License");
+
+                if (Directory.Exists(restoredLicense))
+                {
+                    string licenseFolder = Path.Combine(
+                        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                        "Cyrera"
+                    );
+
+                    // The licence folder is replaced as a whole; a backup taken on another machine
+                    // brings a licence whose HWID will not match here.
+                    if (Directory.Exists(licenseFolder))
+                        Directory.Delete(licenseFolder, true);
+
+                    CopyDirectory(restoredLicense, licenseFolder);
+                }
             }
-
-            string restoredLicense = Path.Combine(tempFolder, "License");
-
-            if (Directory.Exists(restoredLicense))
+            finally
             {
-                string licenseFolder = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                    "Cyrera"
-                );
-
-                // The licence folder is replaced as a whole; a backup taken on another machine
-                // brings a licence whose HWID will not match here.
-                if (Directory.Exists(licenseFolder))
-                    Directory.Delete(licenseFolder, true);
-
-                CopyDirectory(restoredLicense, licenseFolder);
+                Directory.Delete(tempFolder, true);
             }
-
-            Directory.Delete(tempFolder, true);
         }
 
         /// <summary>

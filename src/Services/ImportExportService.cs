@@ -87,146 +87,159 @@ namespace Cyrera.Services
 
             Directory.CreateDirectory(tempFolder);
 
-            ZipFile.ExtractToDirectory(zipFilePath, tempFolder);
-
-            string jsonPath = Path.Combine(tempFolder, "products.json");
-
-            // The temp folder is deleted before throwing so a bad archive leaves nothing behind.
-            if (!File.Exists(jsonPath))
+            try
             {
-                Directory.Delete(tempFolder, true);
-                throw new Exception("Файл products.json не знайдено");
-            }
+                ZipFile.ExtractToDirectory(zipFilePath, tempFolder);
 
-            string json = File.ReadAllText(jsonPath);
+                string jsonPath = Path.Combine(tempFolder, "products.json");
 
-            var importedProducts = JsonSerializer.Deserialize<List<ProductExportItem>>(json);
-
-            if (importedProducts == null)
-            {
-                Directory.Delete(tempFolder, true);
-                throw new Exception("Не вдалося прочитати товари");
-            }
-
-            Directory.CreateDirectory("Images");
-
-            int importedCount = 0;
-
-            using (var db = new AppDbContext())
-            {
-                foreach (var item in importedProducts)
+                // The temp folder is deleted before throwing so a bad archive leaves nothing behind.
+                if (!File.Exists(jsonPath))
                 {
-                    // Matches on barcode OR article, each only when the item has one, so products
-                    // without a barcode or article do not overwrite one another. An item whose
-                    // barcode matches one product and whose article matches another updates
-                    // whichever comes first.
-                    bool hasBarcode = !string.IsNullOrWhiteSpace(item.Barcode);
-                    bool hasArticle = !string.IsNullOrWhiteSpace(item.Article);
+                    Directory.Delete(tempFolder, true);
+                    throw new Exception("Файл products.json не знайдено");
+                }
 
-                    Product existing = db.Products.FirstOrDefault(p =>
-                        (hasBarcode && p.Barcode == item.Barcode) ||
-                        (hasArticle && p.Article == item.Article)
-                    );
+                string json = File.ReadAllText(jsonPath);
 
-                    string newImagePath = "";
+                var importedProducts = JsonSerializer.Deserialize<List<ProductExportItem>>(json);
 
-                    string imageFileName = Path.GetFileName(item.ImagePath ?? "");
+                if (importedProducts == null)
+                {
+                    Directory.Delete(tempFolder, true);
+                    throw new Exception("Не вдалося прочитати товари");
+                }
 
-                    if (!string.IsNullOrWhiteSpace(imageFileName))
+                Directory.CreateDirectory("Images");
+
+                int importedCount = 0;
+
+                using (var db = new AppDbContext())
+                {
+                    foreach (var item in importedProducts)
                     {
-                        string sourceImage = Path.Combine(tempFolder, "Images", imageFileName);
+                        // Matches on barcode OR article, each only when the item has one, so products
+                        // without a barcode or article do not overwrite one another. An item whose
+                        // barcode matches one product and whose article matches another updates
+                        // whichever comes first.
+                        bool hasBarcode = !string.IsNullOrWhiteSpace(item.Barcode);
+                        bool hasArticle = !string.IsNullOrWhiteSpace(item.Article);
 
-                        if (File.Exists(sourceImage))
+                        Product existing = db.Products.FirstOrDefault(p =>
+                            (hasBarcode && p.Barcode == item.Barcode) ||
+                            (hasArticle && p.Article == item.Article)
+                        );
+
+                        string newImagePath = "";
+
+                        string imageFileName = Path.GetFileName(item.ImagePath ?? "");
+
+                        if (!string.IsNullOrWhiteSpace(imageFileName))
                         {
-                            string targetImage = Path.Combine("Images", imageFileName);
+                            string sourceImage = Path.Combine(tempFolder, "Images", imageFileName);
 
-                            // Overwrites any existing local image with the same name, even one
-                            // used by another product.
-                            File.Copy(sourceImage, targetImage, true);
-                            newImagePath = targetImage;
+                            if (File.Exists(sourceImage))
+                            {
+                                string targetImage = Path.Combine("Images", imageFileName);
+
+                                // A local image of that name that another product shows is kept;
+                                // the imported one is copied under a new name beside it.
+                                if (db.Products.Any(p => p.ImagePath == targetImage &&
+                                    (existing == null || p.Id != existing.Id)))
+                                    targetImage = Path.Combine("Images",
+                                        Guid.NewGuid().ToString() + Path.GetExtension(imageFileName));
+
+                                File.Copy(sourceImage, targetImage, true);
+                                newImagePath = targetImage;
+                            }
                         }
-                    }
 
-                    if (existing == null)
-                    {
-                        var newProduct = new Product
+                        if (existing == null)
                         {
-                            Name = item.Name,
-                            Article = item.Article,
-                            Barcode = item.Barcode,
-                            ImagePath = newImagePath,
-                            BuyPrice = item.BuyPrice,
-                            SellPrice = item.SellPrice,
-                            Quantity = item.Quantity,
-                            MinQuantity = item.MinQuantity,
-                            Unit = item.Unit
-                        };
+                            var newProduct = new Product
+                            {
+                                Name = item.Name,
+                                Article = item.Article,
+                                Barcode = item.Barcode,
+                                ImagePath = newImagePath,
+                                BuyPrice = item.BuyPrice,
+                                SellPrice = item.SellPrice,
+                                Quantity = item.Quantity,
+                                MinQuantity = item.MinQuantity,
+                                Unit = item.Unit
+                            };
 
-                        db.Products.Add(newProduct);
-                        // Saved immediately so that newProduct.Id is assigned before it goes into
-                        // the price-change record.
-                        db.SaveChanges();
+                            db.Products.Add(newProduct);
+                            // Saved immediately so that newProduct.Id is assigned before it goes into
+                            // the price-change record.
+                            db.SaveChanges();
 
-                        // A new product is logged as a change from price 0 so it appears in the
-                        // unprocessed price list.
-                        db.PriceChanges.Add(new PriceChange
-                        {
-                            CreatedAt = DateTime.Now,
-                            ProductId = newProduct.Id,
-                            ProductName = newProduct.Name,
-                            Article = newProduct.Article,
-                            Barcode = newProduct.Barcode,
-                            OldPrice = 0,
-                            NewPrice = newProduct.SellPrice,
-                            IsProcessed = false
-                        });
-                    }
-                    else
-                    {
-                        decimal oldPrice = existing.SellPrice;
-                        decimal newPrice = item.SellPrice;
-
-                        if (oldPrice != newPrice)
-                        {
-                            // Unlike the new-product branch, CreatedAt is not set here.
+                            // A new product is logged as a change from price 0 so it appears in the
+                            // unprocessed price list.
                             db.PriceChanges.Add(new PriceChange
                             {
-                                ProductId = existing.Id,
-                                ProductName = existing.Name,
-                                Article = existing.Article,
-                                Barcode = existing.Barcode,
-                                OldPrice = oldPrice,
-                                NewPrice = newPrice,
+                                CreatedAt = DateTime.Now,
+                                ProductId = newProduct.Id,
+                                ProductName = newProduct.Name,
+                                Article = newProduct.Article,
+                                Barcode = newProduct.Barcode,
+                                OldPrice = 0,
+                                NewPrice = newProduct.SellPrice,
                                 IsProcessed = false
                             });
                         }
+                        else
+                        {
+                            decimal oldPrice = existing.SellPrice;
+                            decimal newPrice = item.SellPrice;
 
-                        existing.Name = item.Name;
-                        existing.Article = item.Article;
-                        existing.Barcode = item.Barcode;
-                        existing.BuyPrice = item.BuyPrice;
-                        existing.SellPrice = item.SellPrice;
-                        existing.Quantity = item.Quantity;
-                        existing.MinQuantity = item.MinQuantity;
-                        existing.Unit = item.Unit;
+                            if (oldPrice != newPrice)
+                            {
+                                // Unlike the new-product branch, CreatedAt is not set here.
+                                db.PriceChanges.Add(new PriceChange
+                                {
+                                    ProductId = existing.Id,
+                                    ProductName = existing.Name,
+                                    Article = existing.Article,
+                                    Barcode = existing.Barcode,
+                                    OldPrice = oldPrice,
+                                    NewPrice = newPrice,
+                                    IsProcessed = false
+                                });
+                            }
 
-                        // An item without an image keeps the existing product's current picture.
-                        if (newImagePath != "")
-                            existing.ImagePath = newImagePath;
+                            existing.Name = item.Name;
+                            existing.Article = item.Article;
+                            existing.Barcode = item.Barcode;
+                            existing.BuyPrice = item.BuyPrice;
+                            existing.SellPrice = item.SellPrice;
+                            existing.Quantity = item.Quantity;
+                            existing.MinQuantity = item.MinQuantity;
+                            existing.Unit = item.Unit;
+
+                            // An item without an image keeps the existing product's current picture.
+                            if (newImagePath != "")
+                                existing.ImagePath = newImagePath;
+                        }
+
+                        // Counts both inserted and updated items.
+                        importedCount++;
                     }
 
-                    // Counts both inserted and updated items.
-                    importedCount++;
+                    // Updates and price changes for existing products are committed together here; new
+                    // products are already saved above.
+                    db.SaveChanges();
                 }
 
-                // Updates and price changes for existing products are committed together here; new
-                // products are already saved above.
-                db.SaveChanges();
+                return importedCount;
             }
-
-            Directory.Delete(tempFolder, true);
-
-            return importedCount;
+            finally
+            {
+                // A failure anywhere above, such as a malformed products.json, leaves no temp
+                // folder either.
+                if (Directory.Exists(tempFolder))
+                    Directory.Delete(tempFolder, true);
+            }
         }
     }
 

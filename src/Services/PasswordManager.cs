@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 
 using Cyrera.Services;
 
@@ -7,7 +8,7 @@ namespace Cyrera.Services
 {
     public static class PasswordManager
     {
-        // Просте сховище для кількох паролів
+        // Просте сховище для кількох паролів; у пам'яті й у файлі лише їхні солоні хеші
         public static string AdminPassword { get; private set; } = "ADMIN_PASSWORD";
         public static string CashierPassword { get; private set; } = "CASHIER_PASSWORD";
         public static string MasterPassword { get; private set; } = "MASTER_PASSWORD";
@@ -61,17 +62,17 @@ namespace Cyrera.Services
             string cashierPassword,
             string masterPassword)
         {
-            // Запам'ятовуємо нові значення в пам'яті
+            // Запам'ятовуємо хеші нових значень; уже захешоване лишається як є
             AdminPassword =
-                adminPassword;
+                Hash(adminPassword);
 
             CashierPassword =
-                cashierPassword;
+                Hash(cashierPassword);
 
             MasterPassword =
-                masterPassword;
+                Hash(masterPassword);
 
-            // Записуємо паролі у текстовий файл
+            // Записуємо хеші паролів у текстовий файл
             File.WriteAllLines(
                 filePath,
                 new string[]
@@ -85,6 +86,37 @@ namespace Cyrera.Services
             "MASTER=" +
             MasterPassword
         });
+        }
+
+        // Перевірка введеного пароля проти збереженого хешу
+        public static bool Verify(string password, string stored)
+        {
+            string[] parts = stored.Split('$');
+
+            if (parts.Length != 3 || parts[0] != "PBKDF2")
+                return false;
+
+            byte[] salt = Convert.FromBase64String(parts[1]);
+            byte[] expected = Convert.FromBase64String(parts[2]);
+
+            byte[] actual = Rfc2898DeriveBytes.Pbkdf2(
+                password, salt, 100000, HashAlgorithmName.SHA256, expected.Length);
+
+            return CryptographicOperations.FixedTimeEquals(actual, expected);
+        }
+
+        // Солоний PBKDF2-хеш; пароль зі старого файлу без хешу хешується тут
+        private static string Hash(string password)
+        {
+            if (password.StartsWith("PBKDF2$"))
+                return password;
+
+            byte[] salt = RandomNumberGenerator.GetBytes(16);
+
+            byte[] hash = Rfc2898DeriveBytes.Pbkdf2(
+                password, salt, 100000, HashAlgorithmName.SHA256, 32);
+
+            return "PBKDF2$" + Convert.ToBase64String(salt) + "$" + Convert.ToBase64String(hash);
         }
 
         // Старий варіант для сумісності, master зберігаємо без змін
