@@ -69,6 +69,11 @@ namespace Cyrera
             decimal? bankRate =
                 await ExchangeRateService.GetPrivatBankBuyRateAsync(currency);
 
+            // The currency was switched while this rate was loading: the fetch for the new one
+            // fills the boxes and unlocks the rate box.
+            if (CurrencyBox.SelectedItem != item)
+                return;
+
             ExchangeRateBox.IsEnabled = true;
 
             // With no bank rate, currentBankRate stays 0, which stops margin edits from
@@ -257,10 +262,21 @@ namespace Cyrera
                     " грн"
             };
 
-            // The entry is added and saved at once; a save failure is not caught here.
+            // The entry is added and saved at once; a failed entry is taken back out of the
+            // context, so a later save does not write it.
             db.CashOperations.Add(exchangeOperation);
 
-            db.SaveChanges();
+            try
+            {
+                db.SaveChanges();
+            }
+            catch (Exception ex)
+            {
+                db.Entry(exchangeOperation).State = Microsoft.EntityFrameworkCore.EntityState.Detached;
+
+                ErrorText.Text = "Не вдалося зберегти облік валюти: " + ex.Message;
+                return;
+            }
 
             MessageBox.Show(
                 "Облік валюти збережено.\n\n" +

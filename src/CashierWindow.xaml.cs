@@ -2084,8 +2084,11 @@ namespace Cyrera
             }
 
             // The sale is committed before the fiscal call. A failed or thrown fiscalization
-            // leaves the sale recorded, and the failure is stored on it.
+            // leaves the sale recorded, and the failure is stored on it. The window takes no input
+            // until then, so the same cart cannot be sold or changed a second time meanwhile.
             db.SaveChanges();
+
+            IsEnabled = false;
 
             try
             {
@@ -2193,6 +2196,10 @@ namespace Cyrera
                     "ПРРО",
                     MessageBoxButton.OK,
                     MessageBoxImage.Warning);
+            }
+            finally
+            {
+                IsEnabled = true;
             }
 
             // Printing runs after fiscalization, so the receipt can show the fiscal number and the

@@ -716,7 +716,16 @@ namespace Cyrera
 
                 sheet.Columns().AdjustToContents();
 
-                workbook.SaveAs(dialog.FileName);
+                // A file still open in a spreadsheet program cannot be written over.
+                try
+                {
+                    workbook.SaveAs(dialog.FileName);
+                }
+                catch (IOException ex)
+                {
+                    MessageBox.Show("Не вдалося зберегти Excel файл.\n\n" + ex.Message);
+                    return;
+                }
             }
 
             MessageBox.Show("Excel звіт по чеках збережено");

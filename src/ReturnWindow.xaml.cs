@@ -301,10 +301,16 @@ namespace Cyrera
                 StatusText.Text = "Створення ПРРО-повернення...";
                 ReturnInfoText.Text = "Зачекай, повернення відправляється в ПРРО.";
 
+                // The window takes no input while the return is sent, so no second return and no
+                // other receipt can start before this one ends.
+                IsEnabled = false;
+
                 var prro = await PrroService.CreatePrroReturnReceiptAsync(
                     selectedSale,
                     returnItem,
                     settings);
+
+                IsEnabled = true;
 
                 if (!prro.Success)
                 {
