@@ -143,7 +143,11 @@ namespace Cyrera
 
         private void SaveBarcodeTemplate_Click(object sender, RoutedEventArgs e)
         {
-            SaveSelectedBarcodeTemplate();
+            if (!SaveSelectedBarcodeTemplate())
+            {
+                MessageBox.Show("Не вдалося зберегти шаблон цінника.");
+                return;
+            }
 
             MessageBox.Show(
                 "Шаблон цінника збережено.\n\nТепер цей формат буде використовуватись для друку цінників і зміни цін.",
@@ -180,9 +184,12 @@ namespace Cyrera
                     continue;
 
                 // Each price change adds one label; if the product is already queued, its quantity
-                // grows by one instead of adding a new row.
+                // grows by one instead of adding a new row. A product without a barcode is refused
+                // there and not counted.
                 AddProductToPrintList(product, 1);
-                added++;
+
+                if (!string.IsNullOrWhiteSpace(product.Barcode))
+                    added++;
             }
 
             RefreshPrintGrid();
@@ -391,15 +398,17 @@ namespace Cyrera
             }
         }
 
-        private void SaveSelectedBarcodeTemplate()
+        private bool SaveSelectedBarcodeTemplate()
         {
             try
             {
                 Directory.CreateDirectory("Settings");
                 File.WriteAllText(Path.Combine("Settings", "barcode_template.txt"), BarcodeTemplateBox.SelectedIndex.ToString());
+                return true;
             }
             catch
             {
+                return false;
             }
         }
 

@@ -28,6 +28,7 @@ namespace Cyrera
         public CashMoneyWindow(int cashShiftId, string cashierName)
         {
             InitializeComponent();
+            Closed += (s, e) => db.Dispose();
 
             this.cashShiftId = cashShiftId;
             this.cashierName = cashierName;

@@ -180,6 +180,7 @@ namespace Cyrera
         public PriceChangesWindow()
         {
             InitializeComponent();
+            Closed += (s, e) => db.Dispose();
             LoadChanges();
         }
 

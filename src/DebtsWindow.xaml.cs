@@ -39,12 +39,14 @@ namespace Cyrera
         public DebtsWindow()
         {
             InitializeComponent();
+            Closed += (s, e) => db.Dispose();
             LoadDebts();
         }
 
         public DebtsWindow(int cashShiftId, string cashierName)
         {
             InitializeComponent();
+            Closed += (s, e) => db.Dispose();
 
             this.cashShiftId = cashShiftId;
             this.cashierName = cashierName;
@@ -223,6 +225,7 @@ namespace Cyrera
         private void Refresh_Click(object sender, RoutedEventArgs e)
         {
             // A fresh context drops stale tracked entities so changes from other windows show up.
+            db.Dispose();
             db = new AppDbContext();
             LoadDebts();
         }

@@ -23,6 +23,7 @@ namespace Cyrera
         public LowStockWindow()
         {
             InitializeComponent();
+            Closed += (s, e) => db.Dispose();
             LoadLowStock();
         }
 
@@ -30,6 +31,7 @@ namespace Cyrera
         {
             // A new context drops tracked entities from earlier loads, so quantities changed
             // elsewhere are read fresh.
+            db.Dispose();
             db = new Data.AppDbContext();
 
             List<Models.Product> items = db.Products.ToList();

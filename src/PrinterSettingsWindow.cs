@@ -25,8 +25,8 @@ namespace Cyrera
 
             try
             {
-                PrintServer server = new LocalPrintServer();
-                PrintQueueCollection printers = server.GetPrintQueues();
+                using PrintServer server = new LocalPrintServer();
+                using PrintQueueCollection printers = server.GetPrintQueues();
 
                 foreach (PrintQueue printer in printers)
                 {

@@ -19,6 +19,7 @@ namespace Cyrera
         public PrroLogsWindow()
         {
             InitializeComponent();
+            Closed += (s, e) => db.Dispose();
             LoadLogs();
         }
 
@@ -50,6 +51,7 @@ namespace Cyrera
         private void Refresh_Click(object sender, RoutedEventArgs e)
         {
             // A fresh context picks up rows written elsewhere since the window opened.
+            db.Dispose();
             db = new AppDbContext();
             LoadLogs();
         }

@@ -16,6 +16,7 @@ namespace Cyrera
         public PrroSettingsWindow()
         {
             InitializeComponent();
+            Closed += (s, e) => db.Dispose();
             LoadSettings();
         }
 

@@ -85,10 +85,10 @@ namespace Cyrera
 
         private System.Windows.Media.Imaging.BitmapImage GenerateQrImage(string text)
         {
-            QRCodeGenerator qrGenerator = new QRCodeGenerator();
+            using QRCodeGenerator qrGenerator = new QRCodeGenerator();
 
             // Error correction level Q lets the code still scan when partly damaged or glared.
-            QRCodeData qrData = qrGenerator.CreateQrCode(
+            using QRCodeData qrData = qrGenerator.CreateQrCode(
                 text,
                 QRCodeGenerator.ECCLevel.Q,
                 false,
@@ -97,10 +97,10 @@ namespace Cyrera
                 -1
             );
 
-            QRCode qrCode = new QRCode(qrData);
+            using QRCode qrCode = new QRCode(qrData);
 
             // 20 pixels per module; the image control scales the result down to 320 by 320.
-            System.Drawing.Bitmap bitmap = qrCode.GetGraphic(20);
+            using System.Drawing.Bitmap bitmap = qrCode.GetGraphic(20);
 
             using (MemoryStream stream = new MemoryStream())
             {

@@ -20,8 +20,8 @@ namespace Cyrera
     public partial class ReceiptsHistoryWindow : Window
     {
         /// <summary>
-        /// One context serves the window for its whole life. Reads go through its tracked entities,
-        /// so a Sale that is already loaded keeps the values it had then.
+        /// One context serves the window for its whole life. It tracks nothing, so every load and
+        /// reprint reads the sale as it is now, fiscal status and number included.
         /// </summary>
         private AppDbContext db = new AppDbContext();
         private List<ReceiptListItem> currentReceipts = new List<ReceiptListItem>();
@@ -29,6 +29,7 @@ namespace Cyrera
         public ReceiptsHistoryWindow()
         {
             InitializeComponent();
+            db.ChangeTracker.QueryTrackingBehavior = Microsoft.EntityFrameworkCore.QueryTrackingBehavior.NoTracking;
 
             StartDatePicker.SelectedDate = DateTime.Today;
             EndDatePicker.SelectedDate = DateTime.Today;

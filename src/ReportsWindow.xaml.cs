@@ -112,15 +112,15 @@ namespace Cyrera
                 return;
             }
 
-            // The times are stripped so the half-open range in LoadReport starts at midnight.
-            currentStartDate = StartDatePicker.SelectedDate.Value.Date;
-            currentEndDate = EndDatePicker.SelectedDate.Value.Date;
-
-            if (currentEndDate < currentStartDate)
+            if (EndDatePicker.SelectedDate.Value.Date < StartDatePicker.SelectedDate.Value.Date)
             {
                 MessageBox.Show("Дата до не може бути меншою за дату від");
                 return;
             }
+
+            // The times are stripped so the half-open range in LoadReport starts at midnight.
+            currentStartDate = StartDatePicker.SelectedDate.Value.Date;
+            currentEndDate = EndDatePicker.SelectedDate.Value.Date;
 
             currentReportName = "Звіт за період";
             LoadReport();

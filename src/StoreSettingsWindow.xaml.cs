@@ -18,6 +18,7 @@ namespace Cyrera
         public StoreSettingsWindow()
         {
             InitializeComponent();
+            Closed += (s, e) => db.Dispose();
             LoadSettings();
         }
 

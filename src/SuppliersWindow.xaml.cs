@@ -18,6 +18,7 @@ namespace Cyrera
         public SuppliersWindow()
         {
             InitializeComponent();
+            Closed += (s, e) => db.Dispose();
 
             LoadSuppliers();
         }
@@ -84,6 +85,14 @@ namespace Cyrera
 
             if (supplier == null)
                 return;
+
+            if (NameBox.Text.Trim() == "")
+            {
+                StatusText.Text =
+                    "Введи назву постачальника";
+
+                return;
+            }
 
             supplier.Name =
                 NameBox.Text.Trim();
