@@ -1,5 +1,3 @@
-#define INJECTED_REFERENCES
-#if INJECTED_REFERENCES
 global using ClosedXML.Excel;
 global using Microsoft.EntityFrameworkCore;
 global using QRCoder;
@@ -36,7 +34,6 @@ global using System.Windows.Threading;
 global using System.Xml;
 global using QuestPDF.Fluent;
 global using ZXing;
-#endif
 
 namespace Cyrera
 {
